@@ -203,7 +203,7 @@ public partial class update : System.Web.UI.Page
                     myCommand.Parameters.AddWithValue("@PhoneCell", orderItems.customer.TxtAlternatePhone);
                     myCommand.Parameters.AddWithValue("@Email", orderItems.customer.TxtEmail);
 
-                    myCommand.ExecuteNonQuery();
+                    int customerID = Convert.ToInt32(myCommand.ExecuteScalar());
 
                     using (SqlCommand deleteCommand = new SqlCommand("DeleteOrderItems", myConnection, sqlTran))
                     {
@@ -213,7 +213,6 @@ public partial class update : System.Web.UI.Page
                     }
 
                     string orderID = orderItems.customer.TxtOrderID;
-                    string customerID = orderItems.customer.TxtName;
                     foreach (var item in orderItems.orderItems)
                     {
                         int quantity;
