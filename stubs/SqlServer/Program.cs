@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -87,7 +88,7 @@ public class Session
                         {
                             command.CommandType = CommandType.StoredProcedure;
                         }
-                        Execute(command, 0xFD, new List<MySqlParameter>());
+                        Execute(command, 0xFD);
                     }
                     else if (type == 0x03)
                     {
@@ -292,7 +293,7 @@ public class Session
                 types.Add(type);
             }
         }
-        if (Execute(command, 0xFF, outputs))
+        if (Execute(command, 0xFF))
         {
             for (int i = 0; i < outputs.Count; i++)
             {
@@ -354,7 +355,7 @@ public class Session
     }
 
     // Runs a command on MariaDB and writes its result sets; false when it failed
-    private bool Execute(MySqlCommand command, byte doneToken, List<MySqlParameter> outputs)
+    private bool Execute(MySqlCommand command, byte doneToken)
     {
         long rows = 0;
         try
@@ -411,8 +412,9 @@ public class Session
             {
                 column.Type = 0x6A;
                 column.Size = 17;
-                column.Precision = (byte)Math.Min(reader.GetColumnSchema()[i].NumericPrecision ?? 38, 38);
-                column.Scale = (byte)(reader.GetColumnSchema()[i].NumericScale ?? 0);
+                DbColumn schema = reader.GetColumnSchema()[i];
+                column.Precision = (byte)Math.Min(schema.NumericPrecision ?? 38, 38);
+                column.Scale = (byte)(schema.NumericScale ?? 0);
             }
             output.Write(0);
             output.Write((short)1);
