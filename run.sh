@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")"
 [ "$1" = test ] || [ "$1" = start ] || { echo "usage: $0 test|start" >&2; exit 2; }
-command -v fastcgi-mono-server4 nginx mariadbd > /dev/null ||
+which fastcgi-mono-server4 nginx mariadbd > /dev/null ||
     { apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q mono-fastcgi-server4 nginx-light mariadb-server; }
 dotnet build src
 dotnet build stubs/SqlServer
