@@ -36,6 +36,7 @@ public class Data
                 {
                     sqlTran.Rollback();
                 }
+                throw;
             }
             finally
             {

@@ -9,7 +9,10 @@ public class RandomLetters
         char[] letters = new char[length];
         for (int i = 0; i < length; i++)
         {
-            letters[i] = "ABCDEFGHIJKLMNOPQRSTUVWXYZ"[random.Next("ABCDEFGHIJKLMNOPQRSTUVWXYZ".Length)];
+            lock (random)
+            {
+                letters[i] = "ABCDEFGHIJKLMNOPQRSTUVWXYZ"[random.Next("ABCDEFGHIJKLMNOPQRSTUVWXYZ".Length)];
+            }
         }
         return new string(letters);
     }

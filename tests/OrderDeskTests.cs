@@ -201,6 +201,7 @@ public class OrderDeskTests
         Assert.StartsWith("Error saving order: Duplicate entry", Post("update.aspx?req=save", NewOrder(name, Items("FERN", "1"))));
         Exception error = Assert.Throws<Exception>(() => Data.ExecuteSQL("SELECT Missing FROM Prices"));
         Assert.EndsWith(" - SELECT Missing FROM Prices", error.Message);
+        Assert.ThrowsAny<SqlException>(() => Data.ExecuteStoredProc("MissingProcedure"));
         Assert.Equal("", Get("Callback.aspx?fn=unknown"));
     }
 }
