@@ -21,7 +21,6 @@ public partial class update : System.Web.UI.Page
                 Response.ContentType = "text/html";
                 this.EnableViewState = false;
                 string result = "";
-                string json = "";
                 OrderData orderItems = new OrderData();
            
            if (Request.HttpMethod == "POST") {
